@@ -43,6 +43,9 @@ namespace PririLio
         /// only messages whose level is at most this value.
         /// </summary>
         static int verbose = 1;
+        public const int DEBUG_LEVEL_MIN = 1;
+        public const int DEBUG_LEVEL_LOW = 2;
+        public const int DEBUG_LEVEL_MAX = 3;
         static string Filename = string.Empty; //File to Download
         static string ReadBackFilename = string.Empty; //Filename to store the data downloaded
         static string SerialString = "";
