@@ -27,7 +27,7 @@ namespace PririLio
                 Int32 line_num = 0;
                 String line;
                 UInt64 Base_Address = 0;
-                UInt64 Start_Address = 0;
+                UInt64 Start_Address = UInt64.MaxValue;
                 UInt64 End_Address = 0;
                 UInt64 Data_Length = 0;
                 bool baseaddr_flag = false;
@@ -94,9 +94,8 @@ namespace PririLio
                             case -7:
                                 Program.DebugMessage(line + " Syntax Error\r\n", Program.DEBUG_LEVEL_MAX);
                                 break;
-                            // Start_Address starts at 0 and only ever decreases, so it stays 0 for
-                            // unsigned addresses. End_Address holds the start of the last record,
-                            // not its end.
+                            // Start_Address ends as the lowest record address. End_Address holds
+                            // the start of the last record, not its end.
                             default:    //Data Record 
                                         //Update the Base Address of the File with the Upper 16Bit Value
                                 if (lower16_is_ready)
@@ -200,10 +199,8 @@ namespace PririLio
 
                                     for (ulong i = 0; i < length; i++)
                                     {
-                                        // Indexed by the record address without subtracting
-                                        // Start_Address. This only works while Start_Address stays
-                                        // 0.
-                                        DataBuffer[Address + i] = hex_record[i];
+                                        // Indexed from the lowest record address, Start_Address.
+                                        DataBuffer[Address - Start_Address + i] = hex_record[i];
                                     }
 
                                 }

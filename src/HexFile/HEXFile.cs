@@ -177,9 +177,9 @@ namespace PririLio.HexFile
 
                 /*RecordSegAddress*/
                 case 0x02:
-                    // Returns the segment value unshifted; the caller must scale it to a byte
-                    // address.
-                    Address = (uint)EncodeASCII16(DataIn.Substring(local, 4));
+                    // A segment: its byte address is the value times 16, e.g. "1000" means base
+                    // 0x10000 for later data records.
+                    Address = (uint)((EncodeASCII16(DataIn.Substring(local, 4))) << 4);
                     return (-2);
                     //set up the segment address
 

@@ -53,6 +53,25 @@ namespace PririLio.Tests
         }
 
         [Fact]
+        public void HexDownloadPlacesRecordAddresses()
+        {
+            using (FlashImage Flash = new FlashImage())
+            {
+                byte[] Data = FlashImage.Pattern(600);
+                string At100 = Flash.WriteFile("at100.hex", FlashImage.HexText(0x100, Data));
+                string Segment = Flash.WriteFile("segment.hex", FlashImage.HexText(0, Data, ":020000021000EC"));
+
+                Assert.DoesNotContain("FAILED", Flash.Run("file=" + At100, "type=hex"));
+                Flash.Run("file=" + At100, "type=hex", "address=8192");
+                Flash.Run("file=" + Segment, "type=hex");
+
+                Assert.Equal(Data, Flash.Read(0x100, 600));
+                Assert.Equal(Data, Flash.Read(0x2100, 600));
+                Assert.Equal(Data, Flash.Read(0x10000, 600));
+            }
+        }
+
+        [Fact]
         public void SerialIsStoredAndVerified()
         {
             using (FlashImage Flash = new FlashImage())

@@ -8,7 +8,7 @@ namespace PririLio.Tests
         [Theory]
         [InlineData(":0300300002337A1E", 3, 0x30UL)]
         [InlineData(":00000001FF", -1, 0UL)]
-        [InlineData(":020000021000EC", -2, 0x1000UL)]
+        [InlineData(":020000021000EC", -2, 0x10000UL)]
         [InlineData(":0400000300003800C1", -3, 0UL)]
         [InlineData(":020000040002F8", -4, 0x20000UL)]
         [InlineData(":04000005000000CD2A", -5, 0UL)]
