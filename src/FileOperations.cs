@@ -228,9 +228,10 @@ namespace PririLio
 
 
                 Program.DebugMessage("Flash Start Address: " + (string.Format("0x{0:X}", WriteAddress)) + "\r\n", Program.DEBUG_LEVEL_LOW);
-                // The return value of ProgrammBytes is not checked, so this method still returns 0
-                // after an erase or write failure.
-                Flash.ProgrammBytes(ref DataBuffer, WriteAddress, Data_Length, ref Flash);
+                if (Flash.ProgrammBytes(ref DataBuffer, WriteAddress, Data_Length, ref Flash) == -1)
+                {
+                    return -1;
+                }
                 //Write back the written data to file
                 if (Readback == true)
                 {
@@ -326,7 +327,10 @@ namespace PririLio
                 reader.Close();
 
                 //Write Data to Flash
-                Flash.ProgrammBytes(ref DataBuffer, StartAddress, FileLength, ref Flash);
+                if (Flash.ProgrammBytes(ref DataBuffer, StartAddress, FileLength, ref Flash) == -1)
+                {
+                    return -1;
+                }
                 //Write back the written data to file
                 if (Readback == true)
                 {

@@ -185,9 +185,8 @@ namespace PririLio
         {
             Program.DebugMessage("Delete Sector: " + SectorAddress + "\r\n", Program.DEBUG_LEVEL_LOW);
 
-            // The check allows an index equal to Sectors, one past the last sector. The ulong < 0
-            // test is always false.
-            if ((SectorAddress > CurrentFlash.Sectors) || (SectorAddress < 0))
+            // The ulong < 0 test is always false.
+            if ((SectorAddress >= CurrentFlash.Sectors) || (SectorAddress < 0))
             {
                 System.Console.WriteLine("Wrong SubSector Address: " + SectorAddress + " Max: " + CurrentFlash.Sectors + " Min: 0");
                 return -1;
@@ -236,7 +235,7 @@ namespace PririLio
         {
             Program.DebugMessage("Delete SubSector: " + SubSectorAddress + "\r\n", Program.DEBUG_LEVEL_LOW);
 
-            if ((SubSectorAddress > CurrentFlash.SubSectors) || (SubSectorAddress < 0))
+            if ((SubSectorAddress >= CurrentFlash.SubSectors) || (SubSectorAddress < 0))
             {
                 System.Console.WriteLine("Wrong SubSector Address: " + SubSectorAddress + " Max: " + CurrentFlash.SubSectors + " Min: 0");
                 return -1;
@@ -284,9 +283,9 @@ namespace PririLio
         {
             Program.DebugMessage("Delete Page: " + PageAddress + "\r\n", Program.DEBUG_LEVEL_LOW);
 
-            if ((PageAddress > CurrentFlash.Pages) || (PageAddress < 0))
+            if ((PageAddress >= CurrentFlash.Pages) || (PageAddress < 0))
             {
-                System.Console.WriteLine("Wrong SubSector Address: " + PageAddress + " Max: " + CurrentFlash.SubSectors + " Min: 0");
+                System.Console.WriteLine("Wrong SubSector Address: " + PageAddress + " Max: " + CurrentFlash.Pages + " Min: 0");
                 return -1;
             }
 

@@ -72,6 +72,23 @@ namespace PririLio.Tests
         }
 
         [Fact]
+        public void WritePastChipEndFailsAndKeepsPageZero()
+        {
+            using (FlashImage Flash = new FlashImage())
+            {
+                byte[] Data = FlashImage.Pattern(600);
+                string File = Flash.WriteFile("data.bin", Data);
+                Flash.Run("file=" + File, "type=bin");
+
+                Assert.Contains("Programm ... FAILED", Flash.Run("file=" + File, "type=bin", "address=2096896"));
+                Assert.Equal(Data, Flash.Read(0, 600));
+
+                Assert.DoesNotContain("FAILED", Flash.Run("file=" + File, "type=bin", "address=2096552"));
+                Assert.Equal(Data, Flash.Read(2096552, 600));
+            }
+        }
+
+        [Fact]
         public void SerialIsStoredAndVerified()
         {
             using (FlashImage Flash = new FlashImage())
