@@ -1,7 +1,6 @@
 // Stand-in for the MCP2210 vendor DLL and the flash chip wired to the bridge: only the members
 // that MCP2210Interaction calls. The bridge is always connected, and every SPI transfer goes to
 // the emulated serial NOR flash in SpiFlash.cs.
-using System;
 
 namespace MCP2210
 {
