@@ -57,7 +57,8 @@ namespace PririLio
                             case -2:
                                 Program.DebugMessage(line + " Extended Segment Address Record (16Bit StartAddress)\r\n", Program.DEBUG_LEVEL_MAX);
                                 // The first extended address record becomes the file base address.
-                                // Every later one is added to the record addresses that follow it.
+                                // Every later one is added, less that base, to the record addresses
+                                // that follow it.
                                 if (!baseaddr_flag)
                                 {
                                     Base_Address = Address;
@@ -65,7 +66,7 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address;
+                                    lower16_addr = Address - Base_Address;
                                     lower16_is_ready = true;
                                 }
                                 break;
@@ -81,7 +82,7 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address;
+                                    lower16_addr = Address - Base_Address;
                                     lower16_is_ready = true;
                                 }
                                 break;
@@ -89,13 +90,15 @@ namespace PririLio
                                 Program.DebugMessage(line + " Start Linear Address Record\r\n", Program.DEBUG_LEVEL_MAX);
                                 break;
                             case -6:
-                                Program.DebugMessage(line + " Checksum Error\r\n", Program.DEBUG_LEVEL_MAX);
-                                break;
+                                Program.DebugMessage(line + " Checksum Error\r\n", Program.DEBUG_LEVEL_MIN);
+                                tempfile.Close();
+                                return -1;
                             case -7:
-                                Program.DebugMessage(line + " Syntax Error\r\n", Program.DEBUG_LEVEL_MAX);
-                                break;
-                            // Start_Address ends as the lowest record address. End_Address holds
-                            // the start of the last record, not its end.
+                                Program.DebugMessage(line + " Syntax Error\r\n", Program.DEBUG_LEVEL_MIN);
+                                tempfile.Close();
+                                return -1;
+                            // Start_Address ends as the lowest record address, End_Address as the
+                            // end of the highest record.
                             default:    //Data Record 
                                         //Update the Base Address of the File with the Upper 16Bit Value
                                 if (lower16_is_ready)
@@ -109,12 +112,12 @@ namespace PririLio
                                 }
 
                                 //Check for new End Address
-                                if (Address > End_Address)
+                                if (Address + length > End_Address)
                                 {
-                                    End_Address = Address;
+                                    End_Address = Address + length;
                                 }
-                                //Add the new Data length to the old one
-                                Data_Length += length;
+                                //The image runs from the lowest record address to the end of the highest, gaps included
+                                Data_Length = End_Address - Start_Address;
                                 break;
                         }
                         line_num++;
@@ -133,9 +136,9 @@ namespace PririLio
                 baseaddr_flag = false;
                 lower16_addr = 0;
                 lower16_is_ready = false;
-                // Sized from the first pass. A record placed beyond Data_Length throws
-                // IndexOutOfRange, which is caught and reported as a read error.
+                // Sized from the first pass. Gaps between records stay 0xFF, the erased value.
                 byte[] DataBuffer = new byte[Data_Length];
+                Array.Fill(DataBuffer, (byte)0xFF);
                 System.IO.StreamReader file = new System.IO.StreamReader(filename);
                 if (file != null)
                 {
@@ -159,7 +162,7 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address;
+                                    lower16_addr = Address - Base_Address;
                                     lower16_is_ready = true;
                                 }
                                 break;
@@ -170,7 +173,7 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address;
+                                    lower16_addr = Address - Base_Address;
                                     lower16_is_ready = true;
                                 }
                                 break;
@@ -235,7 +238,10 @@ namespace PririLio
                 //Write back the written data to file
                 if (Readback == true)
                 {
-                    ReadBackToFile(ReadBackFileName, ref Flash, WriteAddress, Data_Length);
+                    if (ReadBackToFile(ReadBackFileName, ref Flash, WriteAddress, Data_Length) == -1)
+                    {
+                        return -1;
+                    }
                 }
 
             }
@@ -334,7 +340,10 @@ namespace PririLio
                 //Write back the written data to file
                 if (Readback == true)
                 {
-                    ReadBackToFile(ReadBackFileName, ref Flash, StartAddress, FileLength);
+                    if (ReadBackToFile(ReadBackFileName, ref Flash, StartAddress, FileLength) == -1)
+                    {
+                        return -1;
+                    }
                 }
 
             }
@@ -375,6 +384,7 @@ namespace PririLio
                     if (Flash.ReadDataBytes(ref ReadBuffer, NumberBytesRead, StartAddress + temp_File_Length) == -1)
                     {
                         System.Console.WriteLine("Error Readback Data");
+                        writer.Close();
                         return -1;
                     }
                     for (ulong i = 0; i < NumberBytesRead; i++)
@@ -391,6 +401,7 @@ namespace PririLio
                     if (Flash.ReadDataBytes(ref ReadBuffer, NumberBytesToRead, StartAddress + temp_File_Length) == -1)
                     {
                         System.Console.WriteLine("Error Readback Data");
+                        writer.Close();
                         return -1;
                     }
                     for (ulong i = 0; i < NumberBytesToRead; i++)

@@ -140,6 +140,7 @@ namespace PririLio
             if (WriteEnable() == -1)
             {
                 System.Console.WriteLine("Page Programm: Write Enable Failed");
+                return -1;
             }
 
 
@@ -176,6 +177,7 @@ namespace PririLio
             if (CheckFlashBusy() == -1)
             {
                 System.Console.WriteLine("Page Erase: Check Flash Busy failed");
+                return -1;
             }
 
             return 0;
@@ -227,6 +229,7 @@ namespace PririLio
             if (CheckFlashBusy() == -1)
             {
                 System.Console.WriteLine("Page Erase: Check Flash Busy failed");
+                return -1;
             }
             return 0;
         }
@@ -275,6 +278,7 @@ namespace PririLio
             if (CheckFlashBusy() == -1)
             {
                 System.Console.WriteLine("Page Erase: Check Flash Busy failed");
+                return -1;
             }
             return 0;
         }
@@ -323,6 +327,7 @@ namespace PririLio
             if (CheckFlashBusy() == -1)
             {
                 System.Console.WriteLine("Page Erase: Check Flash Busy failed");
+                return -1;
             }
             return 0;
         }
@@ -339,8 +344,7 @@ namespace PririLio
             byte[] SendData = new byte[NumberBytes];
             byte[] ReadData = new byte[NumberBytes];
 
-            // Chip erase: no address follows. The busy poll below can time out before a full erase
-            // completes.
+            // Chip erase: no address follows.
             SendData[0] = 0xC7;
 
 
@@ -360,6 +364,7 @@ namespace PririLio
             if (CheckFlashBusy() == -1)
             {
                 System.Console.WriteLine("Page Erase: Check Flash Busy failed");
+                return -1;
             }
             return 0;
         }
@@ -368,26 +373,28 @@ namespace PririLio
         public int CheckFlashBusy()
         {
             // Sends the Read Status Register instruction and reads the status in the second byte.
-            // Bit 0 is the write-in-progress flag. Polling stops after 1000 transfers with no
-            // delay between them, and transfer errors are ignored.
+            // Bit 0 is the write-in-progress flag. Polling stops after 60 s, longer than a chip
+            // erase takes, or at a failed transfer.
             ulong NumberBytes = 2;
             byte[] SendData = new byte[NumberBytes];
             byte[] ReadData = new byte[NumberBytes];
 
             SendData[0] = 0x05;
 
-            int counter = 0;
+            System.Diagnostics.Stopwatch Timer = System.Diagnostics.Stopwatch.StartNew();
             bool flag = true;
             while (flag == true)
             {
-                CommunicationInterface.TransferData(ref SendData, ref ReadData, NumberBytes);
+                if (CommunicationInterface.TransferData(ref SendData, ref ReadData, NumberBytes) < 0)
+                {
+                    return -1;
+                }
 
                 if ((ReadData[1] & 0x01) == 0)
                 {
                     return 0;
                 }
-                counter++;
-                if (counter >= 1000)
+                if (Timer.ElapsedMilliseconds >= 60000)
                 {
                     flag = false;
                     System.Console.WriteLine("Check Flash Busy: Error Checking Write Flag");
@@ -436,9 +443,9 @@ namespace PririLio
 
             ulong StartPage = StartAddress / CurrentFlash.PageSize;
             // EndPage is exclusive and rounded up, for example start 0x80 and length 0x100 gives
-            // pages 0 to 1, so EndPage = 2.
+            // pages 0 to 1, so EndPage = 2. An empty image erases nothing.
             ulong EndPage = (StartAddress + DataLength) / CurrentFlash.PageSize;
-            if (((StartAddress + DataLength) % CurrentFlash.PageSize) != 0)
+            if ((DataLength != 0) && ((StartAddress + DataLength) % CurrentFlash.PageSize) != 0)
             {
                 EndPage++;
             }
@@ -458,7 +465,7 @@ namespace PririLio
             {
                 ulong StartSubSector = StartAddress / CurrentFlash.SubSectorSize;
                 ulong EndSubSector = (StartAddress + DataLength) / CurrentFlash.SubSectorSize;
-                if (((StartAddress + DataLength) % CurrentFlash.SubSectorSize) != 0)
+                if ((DataLength != 0) && ((StartAddress + DataLength) % CurrentFlash.SubSectorSize) != 0)
                 {
                     EndSubSector++;
                 }
@@ -475,7 +482,7 @@ namespace PririLio
             {
                 ulong StartSector = StartAddress / CurrentFlash.SectorSize;
                 ulong EndSector = (StartAddress + DataLength) / CurrentFlash.SectorSize;
-                if (((StartAddress + DataLength) % CurrentFlash.SectorSize) != 0)
+                if ((DataLength != 0) && ((StartAddress + DataLength) % CurrentFlash.SectorSize) != 0)
                 {
                     EndSector++;
                 }
@@ -518,7 +525,10 @@ namespace PririLio
                 WriteProgressBar(bar_ticks, temp_Flash_Address, StartAddress, StartAddress + DataLength);
                 if (temp_PageLength != 0)
                 {
-                    Flash.ProgrammAndVerify(ref DataBuffer, temp_PageLength, temp_Flash_Address, temp_File_Length, ref Flash);
+                    if (Flash.ProgrammAndVerify(ref DataBuffer, temp_PageLength, temp_Flash_Address, temp_File_Length, ref Flash) == -1)
+                    {
+                        return -1;
+                    }
 
                     temp_Flash_Address += temp_PageLength;
                     temp_File_Length += temp_PageLength;
@@ -527,11 +537,14 @@ namespace PririLio
                 WriteProgressBar(bar_ticks, temp_Flash_Address, StartAddress, StartAddress + DataLength);
 
                 // Full pages are written while more than one page remains. The last 1 to PageSize
-                // bytes are always left to the tail write below. The results of ProgrammAndVerify
-                // are ignored, so a verify mismatch does not stop programming.
+                // bytes are always left to the tail write below. A verify mismatch stops
+                // programming.
                 for (ulong i = temp_File_Length; (DataLength > CurrentFlash.PageSize && i < (DataLength - CurrentFlash.PageSize)); i += CurrentFlash.PageSize)
                 {
-                    Flash.ProgrammAndVerify(ref DataBuffer, CurrentFlash.PageSize, temp_Flash_Address, temp_File_Length, ref Flash);
+                    if (Flash.ProgrammAndVerify(ref DataBuffer, CurrentFlash.PageSize, temp_Flash_Address, temp_File_Length, ref Flash) == -1)
+                    {
+                        return -1;
+                    }
 
                     temp_Flash_Address += CurrentFlash.PageSize;
                     temp_File_Length += CurrentFlash.PageSize;
@@ -543,7 +556,10 @@ namespace PririLio
                 ulong bytes_to_write = DataLength - temp_File_Length;
                 if (bytes_to_write != 0)
                 {
-                    Flash.ProgrammAndVerify(ref DataBuffer, bytes_to_write, temp_Flash_Address, temp_File_Length, ref Flash);
+                    if (Flash.ProgrammAndVerify(ref DataBuffer, bytes_to_write, temp_Flash_Address, temp_File_Length, ref Flash) == -1)
+                    {
+                        return -1;
+                    }
                     temp_Flash_Address += bytes_to_write;
                 }
                 WriteProgressBar(bar_ticks, temp_Flash_Address, StartAddress, StartAddress + DataLength);

@@ -104,6 +104,7 @@ namespace PririLio
          
             if (MCP2210Device.Connect() == -1)
             {
+                Environment.ExitCode = 1;
                 ExitProgramm();
             }
 
@@ -122,6 +123,7 @@ namespace PririLio
             // erase or write.
             if (SPIFlash.GetFlashType() == -1)
             {
+                Environment.ExitCode = 1;
                 ExitProgramm();
             }
 
@@ -187,6 +189,7 @@ namespace PririLio
                                 else
                                 {
                                     DebugMessage("Filetype: WRONG FILETYPE\r\n", 1);
+                                    Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
 
@@ -260,6 +263,7 @@ namespace PririLio
                                 if (!UInt64.TryParse(SerialString, out SerialNumber))
                                 {
                                     Console.WriteLine("Error Parsing Serial Number");
+                                    Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
                                 DebugMessage("Serial Number: " + SerialNumber + "\r\n", 1);
@@ -279,6 +283,7 @@ namespace PririLio
                                 if (!long.TryParse(arg.Substring(7, arg.Length - 7), out ToCalVal))
                                 {
                                     Console.WriteLine("Error Parsing Calibration Value");
+                                    Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
                                 else
@@ -319,6 +324,7 @@ namespace PririLio
                                 if (!UInt64.TryParse(arg.Substring(8, arg.Length - 8), out StartAddress))
                                 {
                                     Console.WriteLine("Error Parsing Address");
+                                    Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
                                 DebugMessage("StartAddress: " + StartAddress + "\r\n", 1);
@@ -355,6 +361,7 @@ namespace PririLio
             {
                 Console.WriteLine("Error Parsing Command Line Options");
                 help = true;
+                Environment.ExitCode = 1;
             }
 
             if (help)
@@ -373,6 +380,7 @@ namespace PririLio
                     if (FileOperations.WriteHexToFlash(Filename, ref SPIFlash, FileType, StartAddress, ReadBack, ReadBackFilename) == -1)
                     {
                         Console.WriteLine("Programm ... FAILED");
+                        Environment.ExitCode = 1;
                     }
                 }
                 else if (((FileType == FILE_TYPE.BIN) || (FileType == FILE_TYPE.BIN_LSB_FIRST)))
@@ -380,6 +388,7 @@ namespace PririLio
                     if (FileOperations.WriteBinToFlash(Filename, ref SPIFlash, FileType, StartAddress, ReadBack, ReadBackFilename) == -1)
                     {
                         Console.WriteLine("Programm ... FAILED");
+                        Environment.ExitCode = 1;
                     }
                 }
             }
@@ -441,6 +450,7 @@ namespace PririLio
                 if (SPIFlash.PageProgramm(ref ReadData, DataLength, Reserved) == -1)
                 {
                     Console.WriteLine("Factory Reset ... FAILED");
+                    Environment.ExitCode = 1;
                 }
                 byte[] DataBack = new byte[DataLength];
                 SPIFlash.ReadDataBytes(ref DataBack, DataLength, Reserved);
@@ -460,6 +470,7 @@ namespace PririLio
                 else
                 {
                     DebugMessage("failed!\r\n", 1);
+                    Environment.ExitCode = 1;
                 }
 
             }
@@ -604,6 +615,7 @@ namespace PririLio
             if (SPIFlash.PageProgramm(ref UserData, 4 * UserDataLength, UserDataAddress0) == -1)
             {
                 DebugMessage("Error while writing User Data\r\n", 1);
+                Environment.ExitCode = 1;
                 return -1;
             }
 
@@ -713,6 +725,7 @@ namespace PririLio
                 if (SPIFlash.PageProgramm(ref dat, ByteLength, MetaDataAddress) == -1)
                 {
                     Console.WriteLine("MetaData Write ... FAILED");
+                    Environment.ExitCode = 1;
                 }
 
 
@@ -742,6 +755,7 @@ namespace PririLio
                 else
                 {
                     DebugMessage("Meh.\r\n", 1);
+                    Environment.ExitCode = 1;
                 }
             }
             return 0;
@@ -757,9 +771,8 @@ namespace PririLio
 
         private static void ExitProgramm()
         {
-            // Exits with code 0 in every case, including errors, so callers cannot tell failure
-            // from the exit code.
-            Environment.Exit(0);
+            // Exits with code 0, or 1 once a failure has set Environment.ExitCode.
+            Environment.Exit(Environment.ExitCode);
         }
 
         public static void DebugMessage(string Message, int VerboseLevel)

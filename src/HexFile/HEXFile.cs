@@ -119,9 +119,9 @@ namespace PririLio.HexFile
             }
             local++;
 
-            // Casting to UInt16 makes a -1 parse result 65535, so the following check never fires.
+            // Casting to UInt16 makes a -1 parse result 65535, above any byte count.
             DataLength = (UInt16)EncodeASCII8(DataIn.Substring(local, 2));
-            if (DataLength < 0)
+            if (DataLength > 255)
             {
                 return (-7); //No Intel Hex Formatting 
             }
@@ -136,7 +136,7 @@ namespace PririLio.HexFile
 
 
             value = EncodeASCII8(DataIn.Substring(local, 2));
-            if (Addr < 0)
+            if (value < 0)
             {
                 return (-7); //No Intel Hex Formatting 
             }

@@ -60,14 +60,22 @@ namespace PririLio.Tests
                 byte[] Data = FlashImage.Pattern(600);
                 string At100 = Flash.WriteFile("at100.hex", FlashImage.HexText(0x100, Data));
                 string Segment = Flash.WriteFile("segment.hex", FlashImage.HexText(0, Data, ":020000021000EC"));
+                string Linear = Flash.WriteFile("linear.hex",
+                    (FlashImage.HexText(0, Data[..32], ":020000040003F7") + FlashImage.HexText(0x200, Data[32..64])).Replace(":00000001FF\n", "")
+                    + FlashImage.HexText(0, Data[64..96], ":020000040004F6"));
 
                 Assert.DoesNotContain("FAILED", Flash.Run("file=" + At100, "type=hex"));
                 Flash.Run("file=" + At100, "type=hex", "address=8192");
                 Flash.Run("file=" + Segment, "type=hex");
+                Flash.Run("file=" + Linear, "type=hex");
 
                 Assert.Equal(Data, Flash.Read(0x100, 600));
                 Assert.Equal(Data, Flash.Read(0x2100, 600));
                 Assert.Equal(Data, Flash.Read(0x10000, 600));
+                Assert.Equal(Data[..32], Flash.Read(0x30000, 32));
+                Assert.Equal(new byte[] { 0xFF }, Flash.Read(0x301FF, 1));
+                Assert.Equal(Data[32..64], Flash.Read(0x30200, 32));
+                Assert.Equal(Data[64..96], Flash.Read(0x40000, 32));
             }
         }
 
@@ -149,6 +157,7 @@ namespace PririLio.Tests
             {
                 File.WriteAllBytes(Flash.ImagePath, FlashImage.Pattern(FlashImage.Size));
                 string Data = Flash.WriteFile("data.bin", FlashImage.Pattern(300));
+                string BadHex = Flash.WriteFile("bad.hex", FlashImage.HexText(0, FlashImage.Pattern(48)).Replace("2F3048\n", "2F3049\n"));
                 string[][] Mistakes =
                 {
                     new[] { "file=" + Data, "type=foo" },
@@ -157,11 +166,12 @@ namespace PririLio.Tests
                     new[] { "serial=S2X123456" },
                     new[] { "calch1=abc" },
                     new[] { "file=missing.bin", "type=bin" },
+                    new[] { "file=" + BadHex, "type=hex" },
                 };
                 string[] Messages =
                 {
                     "WRONG FILETYPE", "Usage:", "Invalid Loudspeaker type", "Invalid Loudspeaker Subtype",
-                    "Error Parsing Calibration Value", "Programm ... FAILED",
+                    "Error Parsing Calibration Value", "Programm ... FAILED", "Checksum Error",
                 };
 
                 for (int i = 0; i < Mistakes.Length; i++)
@@ -202,6 +212,7 @@ namespace PririLio.Tests
                 string Data = Flash.WriteFile("data.bin", FlashImage.Pattern(16));
 
                 Flash.Run("file=" + Data, "type=bin", "address=" + Address);
+                Flash.Run("file=" + Flash.WriteFile("empty.bin", new byte[0]), "type=bin", "address=" + Address);
 
                 int UnitStart = Address / Unit * Unit;
                 Assert.Equal(FlashImage.Pattern(16), Flash.Read(Address, 16));
