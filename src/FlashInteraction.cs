@@ -3,18 +3,18 @@ using System;
 namespace PririLio
 {
     /// <summary>
-    /// Issues SPI flash commands over a FalshCommunicationInterface. CurrentFlash must be set by
+    /// Issues SPI flash commands over a FlashCommunicationInterface. CurrentFlash must be set by
     /// GetFlashType before any erase or program call.
     /// </summary>
     class FlashInteraction
     {
-        private FalshCommunicationInterface CommunicationInterface;
+        private FlashCommunicationInterface CommunicationInterface;
 
         public FlashChip CurrentFlash = null;
         private const byte SPIMODE = 3;
 
 
-        public void SetCommunicationInterface(FalshCommunicationInterface Interface)
+        public void SetCommunicationInterface(FlashCommunicationInterface Interface)
         {
             CommunicationInterface = Interface;
         }

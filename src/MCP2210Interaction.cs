@@ -2,7 +2,7 @@ using System;
 
 namespace PririLio
 {
-    class MCP2210Interaction : FalshCommunicationInterface
+    class MCP2210Interaction : FlashCommunicationInterface
     {
         private byte _SPIMode;
         private int _chipSelect;

@@ -6,7 +6,7 @@ namespace PririLio
     /// Transport abstraction for the flash; each derived class supplies connection setup and
     /// full-duplex SPI transfer.
     /// </summary>
-    public abstract class FalshCommunicationInterface
+    public abstract class FlashCommunicationInterface
     {
         /// <summary>
         /// TO BE IMPLEMENTED BY DERIVED CLASSES TASKS:
