@@ -141,7 +141,7 @@ namespace PririLio
                     if (arg == "v" || arg == "verbose")
                     {
                         verbose++;
-                        DebugMessage("Verbose at " + verbose + "\r\n", 2);
+                        DebugMessage("Verbose at " + verbose + "\r\n", DEBUG_LEVEL_LOW);
                     }
                     else if (arg == "help" || arg == "h")
                     {
@@ -160,7 +160,7 @@ namespace PririLio
                             if (arg.Substring(0, 5) == "file=")
                             {
                                 Filename = arg.Substring(5, arg.Length - 5);
-                                DebugMessage("Filename: " + Filename + "\r\n", 1);
+                                DebugMessage("Filename: " + Filename + "\r\n", DEBUG_LEVEL_MIN);
                             }
                             else if (arg.Substring(0, 5) == "type=")
                             {
@@ -169,26 +169,26 @@ namespace PririLio
                                 if (Type == "hex")
                                 {
                                     FileType = FILE_TYPE.HEX;
-                                    DebugMessage("Filetype: Hex File\r\n", 1);
+                                    DebugMessage("Filetype: Hex File\r\n", DEBUG_LEVEL_MIN);
                                 }
                                 else if (Type == "lsbfirst")
                                 {
                                     FileType = FILE_TYPE.LSB_FIRST;
-                                    DebugMessage("Filetype: LSB First Hex File\r\n", 1);
+                                    DebugMessage("Filetype: LSB First Hex File\r\n", DEBUG_LEVEL_MIN);
                                 }
                                 else if (Type == "bin")
                                 {
                                     FileType = FILE_TYPE.BIN;
-                                    DebugMessage("Filetype: Binary\r\n", 1);
+                                    DebugMessage("Filetype: Binary\r\n", DEBUG_LEVEL_MIN);
                                 }
                                 else if (Type == "binlsbfirst")
                                 {
                                     FileType = FILE_TYPE.BIN_LSB_FIRST;
-                                    DebugMessage("Filetype: LSB First Binary File\r\n", 1);
+                                    DebugMessage("Filetype: LSB First Binary File\r\n", DEBUG_LEVEL_MIN);
                                 }
                                 else
                                 {
-                                    DebugMessage("Filetype: WRONG FILETYPE\r\n", 1);
+                                    DebugMessage("Filetype: WRONG FILETYPE\r\n", DEBUG_LEVEL_MIN);
                                     Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
@@ -215,7 +215,7 @@ namespace PririLio
                                 //LSP S1 & S6
                                 if (LSPType == "S1" || LSPType == "S6")
                                 {
-                                    DebugMessage("LSPType:" + LSPType + "\r\n", 1);
+                                    DebugMessage("LSPType:" + LSPType + "\r\n", DEBUG_LEVEL_MIN);
                                     // S1 and S6 serials are 2 type characters plus 6 digits, e.g.
                                     // "serial=S1123456" gives LSPType "S1" and number 123456.
                                     SerialString = arg.Substring(9, 6);
@@ -229,12 +229,12 @@ namespace PririLio
                                         // Three-character types such as "S2H" shift the six digits
                                         // one position right, e.g. "serial=S2H000123" gives 123.
                                         LSPType = arg.Substring(7, 3);
-                                        DebugMessage("LSPType:" + LSPType + "\r\n", 1);
+                                        DebugMessage("LSPType:" + LSPType + "\r\n", DEBUG_LEVEL_MIN);
                                         SerialString = arg.Substring(10, 6);
                                     }
                                     else
                                     {
-                                        DebugMessage("Invalid Loudspeaker Subtype\r\n", 1);
+                                        DebugMessage("Invalid Loudspeaker Subtype\r\n", DEBUG_LEVEL_MIN);
                                     }
                                 }
 
@@ -244,18 +244,18 @@ namespace PririLio
                                     if (arg.Substring(9, 1) == "1" || arg.Substring(9, 1) == "2" || arg.Substring(9, 1) == "3" || arg.Substring(9, 1) == "4" || arg.Substring(9, 1) == "5" || arg.Substring(9, 1) == "6")
                                     {
                                         LSPType = arg.Substring(7, 3);
-                                        DebugMessage("LSPType:" + LSPType + "\r\n", 1);
+                                        DebugMessage("LSPType:" + LSPType + "\r\n", DEBUG_LEVEL_MIN);
                                         SerialString = arg.Substring(10, 6);
                                     }
                                     else
                                     {
-                                        DebugMessage("Invalid Loudspeaker Subtype\r\n", 1);
+                                        DebugMessage("Invalid Loudspeaker Subtype\r\n", DEBUG_LEVEL_MIN);
                                     }
                                 }
 
                                 else
                                 {
-                                    DebugMessage("Invalid Loudspeaker type\r\n", 1);
+                                    DebugMessage("Invalid Loudspeaker type\r\n", DEBUG_LEVEL_MIN);
                                 }
 
                                 // An unknown type leaves SerialString empty, so parsing fails and
@@ -266,7 +266,7 @@ namespace PririLio
                                     Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
-                                DebugMessage("Serial Number: " + SerialNumber + "\r\n", 1);
+                                DebugMessage("Serial Number: " + SerialNumber + "\r\n", DEBUG_LEVEL_MIN);
                             }
 
                             else if (arg.Substring(0, 7) == "calch1=" || arg.Substring(0, 7) == "calch2=" || arg.Substring(0, 7) == "calch3=" || arg.Substring(0, 7) == "calch4=")
@@ -276,7 +276,7 @@ namespace PririLio
                                 byte[] ReturnedData = ReadCalibration();
 
                                 // Index 5 is the channel digit in "calchN=".
-                                DebugMessage("Cal channel: " + arg.Substring(5, 1) + "\r\n", 2);
+                                DebugMessage("Cal channel: " + arg.Substring(5, 1) + "\r\n", DEBUG_LEVEL_LOW);
 
 
                                 long ToCalVal = 0;
@@ -290,7 +290,7 @@ namespace PririLio
                                 {
                                     mdwrite = true;
                                 }
-                                DebugMessage("Cal value: " + ToCalVal + "\r\n", 2);
+                                DebugMessage("Cal value: " + ToCalVal + "\r\n", DEBUG_LEVEL_LOW);
                                 switch (arg.Substring(5, 1))
                                 {
                                     case "1":
@@ -327,7 +327,7 @@ namespace PririLio
                                     Environment.ExitCode = 1;
                                     ExitProgramm();
                                 }
-                                DebugMessage("StartAddress: " + StartAddress + "\r\n", 1);
+                                DebugMessage("StartAddress: " + StartAddress + "\r\n", DEBUG_LEVEL_MIN);
                             }
 
                             if (arg.Length > 9)
@@ -336,7 +336,7 @@ namespace PririLio
                                 {
                                     ReadBack = true;
                                     ReadBackFilename = arg.Substring(9, arg.Length - 9);
-                                    DebugMessage("Readback to File: " + ReadBackFilename + "\r\n", 1);
+                                    DebugMessage("Readback to File: " + ReadBackFilename + "\r\n", DEBUG_LEVEL_MIN);
                                 }
                             }
                         }
@@ -413,14 +413,14 @@ namespace PririLio
             {
                 byte[] ReadData = ReadUserData();
                 int input = ReadData[0];
-                DebugMessage("input:" + input + "\r\n", 1);
+                DebugMessage("input:" + input + "\r\n", DEBUG_LEVEL_MIN);
                 // Cycles the first user data byte through 0, 1, 2 and back to 0.
                 input++;
                 if (input > 2)
                 {
                     input = 0;
                 }
-                DebugMessage("input:" + input + "\r\n", 1);
+                DebugMessage("input:" + input + "\r\n", DEBUG_LEVEL_MIN);
                 /**
                 * <summary>
                 * WARNING: DEV BRAKE
@@ -436,7 +436,7 @@ namespace PririLio
 
             else if (factory_reset == true)
             {
-                DebugMessage("Requesting Factory Reset...", 1);
+                DebugMessage("Requesting Factory Reset...", DEBUG_LEVEL_MIN);
                 // Sector 30 starts at Reserved; erasing first lets the two-byte marker be
                 // programmed, since programming can only clear bits.
                 SPIFlash.SectorErase(30);
@@ -465,11 +465,11 @@ namespace PririLio
                 }
                 if (check)
                 {
-                    DebugMessage("request registered.\r\n", 1);
+                    DebugMessage("request registered.\r\n", DEBUG_LEVEL_MIN);
                 }
                 else
                 {
-                    DebugMessage("failed!\r\n", 1);
+                    DebugMessage("failed!\r\n", DEBUG_LEVEL_MIN);
                     Environment.ExitCode = 1;
                 }
 
@@ -559,20 +559,20 @@ namespace PririLio
             }
             if (CHIP1)
             {
-                DebugMessage("UserData1: ", 2);
+                DebugMessage("UserData1: ", DEBUG_LEVEL_LOW);
                 data = UserData1;
             }
             else
             {
-                DebugMessage("UserData0: ", 2);
+                DebugMessage("UserData0: ", DEBUG_LEVEL_LOW);
                 data = UserData0;
             }
 
             for (uint i = 0; i < UserDataLength; i++)
             {
-                DebugMessage(Convert.ToString(data[i]) + " ", 2);
+                DebugMessage(Convert.ToString(data[i]) + " ", DEBUG_LEVEL_LOW);
             }
-            DebugMessage("\r\n", 1);
+            DebugMessage("\r\n", DEBUG_LEVEL_MIN);
 
             return data;
         }
@@ -614,7 +614,7 @@ namespace PririLio
 
             if (SPIFlash.PageProgramm(ref UserData, 4 * UserDataLength, UserDataAddress0) == -1)
             {
-                DebugMessage("Error while writing User Data\r\n", 1);
+                DebugMessage("Error while writing User Data\r\n", DEBUG_LEVEL_MIN);
                 Environment.ExitCode = 1;
                 return -1;
             }
@@ -634,7 +634,7 @@ namespace PririLio
             FileOperations.BitSwap(ref data, 4);
 
 
-            DebugMessage("CalValues: " + data[0] + " " + data[1] + " " + data[2] + " " + data[3] + "\r\n", 2) ;
+            DebugMessage("CalValues: " + data[0] + " " + data[1] + " " + data[2] + " " + data[3] + "\r\n", DEBUG_LEVEL_LOW) ;
             return data;
         }
 
@@ -664,7 +664,7 @@ namespace PririLio
 
             FileOperations.BitSwap(ref SerData, (int)SerStringLength);
 
-            DebugMessage("ReadSerialString: " + Encoding.ASCII.GetString(SerData) + "\r\n", 2);
+            DebugMessage("ReadSerialString: " + Encoding.ASCII.GetString(SerData) + "\r\n", DEBUG_LEVEL_LOW);
 
             return SerData;
         }
@@ -706,20 +706,20 @@ namespace PririLio
             // Serial 999999 erases user data and metadata and writes nothing back.
             if (SerialNumber == 999999) //INTRODUCED UserData to Store MetaData + UserData
             {
-                DebugMessage("Erasing UserData...", 1);
+                DebugMessage("Erasing UserData...", DEBUG_LEVEL_MIN);
                 SPIFlash.SectorErase(29);
-                DebugMessage("done.\r\n", 1);
+                DebugMessage("done.\r\n", DEBUG_LEVEL_MIN);
             }
 
-            DebugMessage("Erasing MetaData...", 1);
+            DebugMessage("Erasing MetaData...", DEBUG_LEVEL_MIN);
             SPIFlash.SectorErase(31);
-            DebugMessage("done.\r\n", 1);
+            DebugMessage("done.\r\n", DEBUG_LEVEL_MIN);
 
             // Erase then program: the sector must be erased before bytes can be programmed.
             if (SerialNumber != 999999)
             {
                 byte[] dat = AppendTwoByteArrays(SerString, CalVals);
-                DebugMessage("Writing MetaData...", 1);
+                DebugMessage("Writing MetaData...", DEBUG_LEVEL_MIN);
                 ulong ByteLength = (ulong)dat.Length; //determining the length of the byte sequence
                 FileOperations.BitSwap(ref dat, (int)ByteLength); //bit swapping, because of catalyzer maxwell board
                 if (SPIFlash.PageProgramm(ref dat, ByteLength, MetaDataAddress) == -1)
@@ -734,7 +734,7 @@ namespace PririLio
 
                 ReadCalVals = ReadCalibration();
 
-                DebugMessage("CalVerification: " + ReadCalVals[0] + " " + ReadCalVals[1] + " " + ReadCalVals[2] + " " + ReadCalVals[3] + "\r\n", 2);
+                DebugMessage("CalVerification: " + ReadCalVals[0] + " " + ReadCalVals[1] + " " + ReadCalVals[2] + " " + ReadCalVals[3] + "\r\n", DEBUG_LEVEL_LOW);
                 bool value = true;
                 for(int i = 0; i < 4; i++)
                 {
@@ -745,16 +745,16 @@ namespace PririLio
                 }
 
 
-                DebugMessage(" - readback: " + Encoding.ASCII.GetString(ReadData) + " - ", 2);
+                DebugMessage(" - readback: " + Encoding.ASCII.GetString(ReadData) + " - ", DEBUG_LEVEL_LOW);
                 // Both the serial string and all four calibration bytes must match the read-back
                 // for "OK!".
                 if (value && (String.Equals(Encoding.ASCII.GetString(ReadData), Encoding.ASCII.GetString(SerString))))
                 {
-                    DebugMessage("OK!\r\n", 1);
+                    DebugMessage("OK!\r\n", DEBUG_LEVEL_MIN);
                 }
                 else
                 {
-                    DebugMessage("Meh.\r\n", 1);
+                    DebugMessage("Meh.\r\n", DEBUG_LEVEL_MIN);
                     Environment.ExitCode = 1;
                 }
             }
