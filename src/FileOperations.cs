@@ -31,8 +31,8 @@ namespace PririLio
                 UInt64 End_Address = 0;
                 UInt64 Data_Length = 0;
                 bool baseaddr_flag = false;
-                UInt64 lower16_addr = 0;
-                bool lower16_is_ready = false;
+                UInt64 ext_addr_offset = 0;
+                bool ext_addr_is_ready = false;
 
 
                 // The StreamReader constructor throws on a missing file, so the else branch below
@@ -66,8 +66,8 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address - Base_Address;
-                                    lower16_is_ready = true;
+                                    ext_addr_offset = Address - Base_Address;
+                                    ext_addr_is_ready = true;
                                 }
                                 break;
                             case -3:
@@ -82,8 +82,8 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address - Base_Address;
-                                    lower16_is_ready = true;
+                                    ext_addr_offset = Address - Base_Address;
+                                    ext_addr_is_ready = true;
                                 }
                                 break;
                             case -5:
@@ -101,9 +101,9 @@ namespace PririLio
                             // end of the highest record.
                             default:    //Data Record 
                                         //Update the Base Address of the File with the Upper 16Bit Value
-                                if (lower16_is_ready)
+                                if (ext_addr_is_ready)
                                 {
-                                    Address += lower16_addr;
+                                    Address += ext_addr_offset;
                                 }
                                 //Check for new Start address
                                 if (Address < Start_Address)
@@ -134,8 +134,8 @@ namespace PririLio
 
                 //Now we have all neccessary Informations, so we load the data to memory
                 baseaddr_flag = false;
-                lower16_addr = 0;
-                lower16_is_ready = false;
+                ext_addr_offset = 0;
+                ext_addr_is_ready = false;
                 // Sized from the first pass. Gaps between records stay 0xFF, the erased value.
                 byte[] DataBuffer = new byte[Data_Length];
                 Array.Fill(DataBuffer, (byte)0xFF);
@@ -162,8 +162,8 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address - Base_Address;
-                                    lower16_is_ready = true;
+                                    ext_addr_offset = Address - Base_Address;
+                                    ext_addr_is_ready = true;
                                 }
                                 break;
                             case -4:
@@ -173,8 +173,8 @@ namespace PririLio
                                 }
                                 else
                                 {
-                                    lower16_addr = Address - Base_Address;
-                                    lower16_is_ready = true;
+                                    ext_addr_offset = Address - Base_Address;
+                                    ext_addr_is_ready = true;
                                 }
                                 break;
                             case -7:
@@ -187,9 +187,9 @@ namespace PririLio
                             default:    //Data Record 
                                 {
                                     //Update the Base Address of the File with the Upper 16Bit Value
-                                    if (lower16_is_ready)
+                                    if (ext_addr_is_ready)
                                     {
-                                        Address += lower16_addr;
+                                        Address += ext_addr_offset;
                                     }
 
                                     // LSB_FIRST images are bit-reversed per byte before they are
