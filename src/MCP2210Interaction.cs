@@ -72,17 +72,15 @@ namespace PririLio
             UsbSpi.Functions.SetGpioPinDir(DirValue);
         }
 
-        /// <summary>
-        /// Clears the pin's bit, so this drives the pin low despite the name; ReSetGPIOValue drives
-        /// it high.
-        /// </summary>
-        public void SetGPIOValue(int GPIONumber)
+        //Drives the given GPIO low
+        public void SetGPIOLow(int GPIONumber)
         {
             ushort Value = (ushort)(UsbSpi.Functions.GetGpioPinVal() & ~(1 << GPIONumber));
             UsbSpi.Functions.SetGpioPinVal(Value);
         }
 
-        public void ReSetGPIOValue(int GPIONumber)
+        //Drives the given GPIO high
+        public void SetGPIOHigh(int GPIONumber)
         {
             ushort Value = (ushort)(UsbSpi.Functions.GetGpioPinVal() | (1 << GPIONumber));
             UsbSpi.Functions.SetGpioPinVal(Value);

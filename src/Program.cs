@@ -108,9 +108,9 @@ namespace PririLio
                 ExitProgramm();
             }
 
-            //Initialize GPIO, set chip select inactive high
+            //Initialize GPIO 0 as an output, driven low
             MCP2210Device.SetGPIOutput(0);
-            MCP2210Device.SetGPIOValue(0); //default 0, was at 0
+            MCP2210Device.SetGPIOLow(0); //default 0, was at 0
 
             //SPI default parameters
             MCP2210Device.SPIMode = 3;
@@ -480,7 +480,7 @@ namespace PririLio
             }
 
 
-            MCP2210Device.ReSetGPIOValue(0);
+            MCP2210Device.SetGPIOHigh(0);
             ExitProgramm();
 
         }
