@@ -24,7 +24,6 @@ namespace PririLio
                 //the Datalength and the endaddress
                 Program.DebugMessage("Reading HEX File ...", Program.DEBUG_LEVEL_MIN);
 
-                Int32 line_num = 0;
                 String line;
                 UInt64 Base_Address = 0;
                 UInt64 Start_Address = UInt64.MaxValue;
@@ -45,7 +44,6 @@ namespace PririLio
                     Int32 RetVal = 0;
                     while ((line = tempfile.ReadLine()) != null)
                     {
-                        RetVal = 0;
                         UInt64 Address = 0;
                         ushort length = 0;
                         RetVal = HEXFile.ParseHexFileLine(ref line, ref hex_record, ref length, ref Address);
@@ -120,7 +118,6 @@ namespace PririLio
                                 Data_Length = End_Address - Start_Address;
                                 break;
                         }
-                        line_num++;
                     }
                     tempfile.Close();
                 }
@@ -146,7 +143,6 @@ namespace PririLio
                     byte[] hex_record = new byte[100];
                     while ((line = file.ReadLine()) != null)
                     {
-                        RetVal = 0;
                         UInt64 Address = 0;
                         ushort length = 0;
                         RetVal = HEXFile.ParseHexFileLine(ref line, ref hex_record, ref length, ref Address);
@@ -209,7 +205,6 @@ namespace PririLio
                                 }
                                 break;
                         }
-                        line_num++;
                     }
                     file.Close();
                 }

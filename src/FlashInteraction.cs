@@ -382,8 +382,7 @@ namespace PririLio
             SendData[0] = 0x05;
 
             System.Diagnostics.Stopwatch Timer = System.Diagnostics.Stopwatch.StartNew();
-            bool flag = true;
-            while (flag == true)
+            while (true)
             {
                 if (CommunicationInterface.TransferData(ref SendData, ref ReadData, NumberBytes) < 0)
                 {
@@ -396,12 +395,10 @@ namespace PririLio
                 }
                 if (Timer.ElapsedMilliseconds >= 60000)
                 {
-                    flag = false;
                     System.Console.WriteLine("Check Flash Busy: Error Checking Write Flag");
                     return -1;
                 }
             }
-            return 0;
         }
 
         public int ReadDataBytes(ref byte[] Data, ulong DataLength, ulong Address)
@@ -579,9 +576,9 @@ namespace PririLio
         {
             // Fraction done from 0 to 1. For a zero-length write the division by zero gives NaN in
             // double arithmetic, and the int cast of that value is undefined.
-            double temp2 = ((double)(act_value - start_value) / ((double)(end_value - start_value) / 100) / 100);
+            double fraction_done = ((double)(act_value - start_value) / ((double)(end_value - start_value) / 100) / 100);
 
-            int tick_num = (int)(temp2 * NumberTicks);
+            int tick_num = (int)(fraction_done * NumberTicks);
             Program.DebugMessage("\r||", Program.DEBUG_LEVEL_MIN);
             for (int i = 0; i < NumberTicks; i++)
             {
@@ -594,7 +591,7 @@ namespace PririLio
                     Program.DebugMessage(" ", Program.DEBUG_LEVEL_MIN);
                 }
             }
-            Program.DebugMessage("|| " + (string.Format("{0:P1}", temp2)), Program.DEBUG_LEVEL_MIN);
+            Program.DebugMessage("|| " + (string.Format("{0:P1}", fraction_done)), Program.DEBUG_LEVEL_MIN);
         }
 
         //Programm the given Data Bytes to flash and verifyes them again

@@ -492,7 +492,7 @@ namespace PririLio
         private static byte[] ReadUserData()
         {
             byte[] SerData = new byte[4 * UserDataLength];
-            byte[] data = new byte[UserDataLength];
+            byte[] data;
             byte[] UserData0 = new byte[UserDataLength];
             byte[] UserData1 = new byte[UserDataLength];
 
@@ -643,8 +643,8 @@ namespace PririLio
             UInt64 SerStringLength = 0;
             // The first two characters are read to learn the serial length: a '1' or '6' in the
             // second means S1/S6 with 8 bytes, anything else 9.
-            byte[] FirstByte = new byte[(UInt64)2];
-            SPIFlash.ReadDataBytes(ref FirstByte, (UInt64)2, (UInt64)MetaDataAddress);
+            byte[] FirstByte = new byte[2];
+            SPIFlash.ReadDataBytes(ref FirstByte, 2, MetaDataAddress);
 
             FileOperations.BitSwap(ref FirstByte, 2);
             string AsciiFirstByte= Encoding.ASCII.GetString(FirstByte);

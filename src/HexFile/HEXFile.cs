@@ -31,7 +31,7 @@ namespace PririLio.HexFile
             else
                 return (-1);
 
-            return ((byte)conv);
+            return (conv);
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace PririLio.HexFile
                     {
                         return (-6); //Wrong Checksum
                     }
-                    return (int)DataLength;
+                    return DataLength;
 
 
                 /*EndOfFile*/
