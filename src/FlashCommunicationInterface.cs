@@ -9,9 +9,7 @@ namespace PririLio
     public abstract class FlashCommunicationInterface
     {
         /// <summary>
-        /// TO BE IMPLEMENTED BY DERIVED CLASSES TASKS:
-        /// -initialize communication interface
-        /// -provide update function to assign a pointer to FlashInteraction structure
+        /// Initializes the communication interface.
         /// </summary>
         /// <returns>0 on success, -1 on failure</returns>
         public abstract int Connect();
